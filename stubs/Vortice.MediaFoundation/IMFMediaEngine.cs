@@ -226,6 +226,7 @@ public class IMFMediaEngine : IDisposable
 
     public void Dispose() => Shutdown();
 
+    // The small margin keeps a position set to a frame's start, such as k / 30, in that frame.
     private static long Frame(double seconds) => (long)Math.Floor(seconds * FrameRate + 1e-9);
 
     private void Anchor(double position)

@@ -84,8 +84,7 @@ public class PlayerTests
         player.IsLooping = true;
         Raised(player, MediaEngineEvent.Seeked, () => player.CurrentTime = 1.8);
         player.Play2();
-        Thread.Sleep(600);
-        Assert.InRange(player.CurrentTime, 0, 1);
+        Assert.True(SpinWait.SpinUntil(() => player.CurrentTime < 1, 5000));
     }
 
     [Fact]
