@@ -38,7 +38,7 @@ internal class SharedTextureResource : IDisposable
     {
         // The old texture is released before its replacement is created, so two are never held at
         // once.
-        SharedHandle?.Dispose();
+        Dispose();
         SharedHandle = _device.CreateSharedTexture((uint)Size.Width, (uint)Size.Height);
     }
 }

@@ -129,7 +129,7 @@ internal class MediaEnginePlayer : IDisposable
     {
         using var mdf = new IMFMediaEngineClassFactory();
 
-        var atrs = MFCreateAttributes(1);
+        using var atrs = MFCreateAttributes(1);
         atrs.AudioCategory = Vortice.Multimedia.AudioStreamCategory.Media;
         // Frames are delivered as BGRA, the same channel order the Vulkan path imports as
         // Bgra8888.
@@ -270,7 +270,6 @@ internal class MediaEnginePlayer : IDisposable
         _mediaEngineEx?.Shutdown();
         _mediaEngineEx?.Dispose();
         _mediaEngineEx = null;
-        _mediaEngine?.Shutdown();
         _mediaEngine?.Dispose();
         _mediaEngine = null;
         _mediaSource?.Dispose();

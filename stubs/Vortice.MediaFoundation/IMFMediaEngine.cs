@@ -210,21 +210,32 @@ public class IMFMediaEngine : IDisposable
         }
     }
 
+    // As on Windows, a second Shutdown fails with MF_E_SHUTDOWN; releasing the engine does not.
     public void Shutdown()
     {
         lock (_sync)
         {
             if (_shutdown)
-                return;
-            if (_loading)
-                Raise(MediaEngineEvent.Error, (nuint)MediaEngineErr.Aborted);
-            _shutdown = true;
-            _clock.Dispose();
-            _events.CompleteAdding();
+                throw new SharpGenException(new Result(unchecked((int)0xC00D3E85)));
+            Close();
         }
     }
 
-    public void Dispose() => Shutdown();
+    public void Dispose()
+    {
+        lock (_sync)
+            if (!_shutdown)
+                Close();
+    }
+
+    private void Close()
+    {
+        if (_loading)
+            Raise(MediaEngineEvent.Error, (nuint)MediaEngineErr.Aborted);
+        _shutdown = true;
+        _clock.Dispose();
+        _events.CompleteAdding();
+    }
 
     // The small margin keeps a position set to a frame's start, such as k / 30, in that frame.
     private static long Frame(double seconds) => (long)Math.Floor(seconds * FrameRate + 1e-9);

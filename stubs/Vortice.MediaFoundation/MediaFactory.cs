@@ -16,13 +16,16 @@ public static class MediaFactory
     public static IMFDXGIDeviceManager MFCreateDXGIDeviceManager() => new();
 }
 
-public class IMFAttributes
+public class IMFAttributes : IDisposable
 {
     public AudioStreamCategory AudioCategory { get; set; }
 
     public Format VideoOutputFormat { get; set; }
 
     public IMFDXGIDeviceManager? DxgiManager { get; set; }
+
+    // Releasing the attributes drops their reference to the manager; the engine keeps its own.
+    public void Dispose() => DxgiManager = null;
 }
 
 /// <summary>

@@ -45,12 +45,13 @@ public class PlayerTests
         var path = Media("video.mp4");
         // The file as Avalonia's storage provider hands one to a caller.
         var file = (IStorageFile)Activator.CreateInstance(typeof(IStorageFile).Assembly.GetType("Avalonia.Platform.Storage.FileIO.BclStorageFile")!, new FileInfo(path))!;
+        var stream = File.OpenRead(path);
         MediaSource[] sources =
         [
             new UriSource(new Uri(path)),
             new StorageFileSource(file, FileAccessPriority.Buffered),
             new StorageFileSource(file, FileAccessPriority.Direct),
-            new StreamSource(File.OpenRead(path)),
+            new StreamSource(stream),
         ];
         foreach (var source in sources)
         {
@@ -58,6 +59,8 @@ public class PlayerTests
             Raised(player, MediaEngineEvent.CanPlay, () => player.SetSource2(source));
             Assert.Equal(TimeSpan.FromSeconds(2), player.Duration);
         }
+        // Disposing the player shuts the engine down once and releases the byte stream.
+        Assert.False(stream.CanRead);
     }
 
     [Fact]
