@@ -4,7 +4,7 @@ using System.IO;
 using Avalonia.Platform.Storage;
 
 /// <summary>
-/// What MediaEnginePlayer.SetSource2 loads.
+/// What MediaEnginePlayer.SetSource loads.
 /// </summary>
 internal abstract record MediaSource;
 

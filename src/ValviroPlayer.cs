@@ -117,7 +117,7 @@ internal class MediaEnginePlayer : IDisposable
 
     public bool CanSeek => _seekable;
 
-    public bool HasVideo2 => _hasVideo;
+    public bool HasVideo => _hasVideo;
 
     public bool IsBuffering => _isBuffering;
 
@@ -144,7 +144,7 @@ internal class MediaEnginePlayer : IDisposable
             atrs, 
             MediaEventCallback);
         _mediaEngineEx = _mediaEngine.QueryInterface<IMFMediaEngineEx>();
-        // With AutoPlay off, loading a source never starts playback. Play2 must be called
+        // With AutoPlay off, loading a source never starts playback. Play must be called
         // explicitly.
         _mediaEngineEx.AutoPlay = false;
     }
@@ -276,9 +276,9 @@ internal class MediaEnginePlayer : IDisposable
         _mediaSource = null;
     }
 
-    public void Pause2() => _mediaEngineEx?.Pause();
+    public void Pause() => _mediaEngineEx?.Pause();
 
-    public void Play2() => _mediaEngine?.Play();
+    public void Play() => _mediaEngine?.Play();
 
     public void Stop()
     {
@@ -315,10 +315,10 @@ internal class MediaEnginePlayer : IDisposable
         _mediaEngine?.TransferVideoFrame(surface, null, new RectI(targerSize.Width, targerSize.Height), null);
     }
 
-    public void SetSource2(MediaSource source)
+    public void SetSource(MediaSource source)
     {
         // Pausing first keeps the previous media from playing on while the source is switched.
-        Pause2();
+        Pause();
 
         // The using captures the stream held on entry, so that previous stream is disposed after
         // the engine has been given its new source. Reassigning the field inside the block does

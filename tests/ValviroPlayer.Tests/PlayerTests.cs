@@ -17,7 +17,7 @@ public class PlayerTests
     private static MediaEnginePlayer Loaded(string name)
     {
         var player = NewPlayer();
-        Raised(player, MediaEngineEvent.CanPlay, () => player.SetSource2(new UriSource(new Uri(Media(name)))));
+        Raised(player, MediaEngineEvent.CanPlay, () => player.SetSource(new UriSource(new Uri(Media(name)))));
         return player;
     }
 
@@ -56,7 +56,7 @@ public class PlayerTests
         foreach (var source in sources)
         {
             using var player = NewPlayer();
-            Raised(player, MediaEngineEvent.CanPlay, () => player.SetSource2(source));
+            Raised(player, MediaEngineEvent.CanPlay, () => player.SetSource(source));
             Assert.Equal(TimeSpan.FromSeconds(2), player.Duration);
         }
         // Disposing the player shuts the engine down once and releases the byte stream.
@@ -67,9 +67,9 @@ public class PlayerTests
     public void PlaysPausesStopsSeeksLoopsAndSteps()
     {
         using var player = Loaded("video.mp4");
-        player.Play2();
+        player.Play();
         Thread.Sleep(300);
-        Raised(player, MediaEngineEvent.Pause, player.Pause2);
+        Raised(player, MediaEngineEvent.Pause, player.Pause);
         var held = player.CurrentTime;
         Assert.InRange(held, 0.2, 1);
         Thread.Sleep(200);
@@ -81,12 +81,12 @@ public class PlayerTests
         Assert.Equal(1 / 30.0, player.CurrentTime, 6);
 
         Raised(player, MediaEngineEvent.Seeked, () => player.CurrentTime = 1.8);
-        Raised(player, MediaEngineEvent.Ended, player.Play2);
+        Raised(player, MediaEngineEvent.Ended, player.Play);
         Assert.Equal(2, player.CurrentTime);
 
         player.IsLooping = true;
         Raised(player, MediaEngineEvent.Seeked, () => player.CurrentTime = 1.8);
-        player.Play2();
+        player.Play();
         Assert.True(SpinWait.SpinUntil(() => player.CurrentTime < 1, 5000));
     }
 
@@ -110,7 +110,7 @@ public class PlayerTests
         using var player = Loaded("video.mp4");
         Assert.Equal(TimeSpan.FromSeconds(2), player.Duration);
         Assert.Equal(new Avalonia.PixelSize(64, 48), player.VideoSize);
-        Assert.True(player.HasVideo2);
+        Assert.True(player.HasVideo);
         Assert.True(player.CanSeek);
         Assert.Equal(1, player.BufferedRatio);
 
@@ -118,7 +118,7 @@ public class PlayerTests
         Assert.True(player.HasVideoFrame);
         Assert.False(player.HasVideoFrame);
         player.TransferFrame(null!, player.VideoSize);
-        player.Play2();
+        player.Play();
         Thread.Sleep(300);
         Raised(player, MediaEngineEvent.TimeUpdate, () => { });
         var statistics = player.Statistics!;
@@ -136,8 +136,8 @@ public class PlayerTests
     public void SoundOnlyHasNoVideoOrStatistics()
     {
         using var player = Loaded("sound.mp3");
-        Raised(player, MediaEngineEvent.TimeUpdate, player.Play2);
-        Assert.False(player.HasVideo2);
+        Raised(player, MediaEngineEvent.TimeUpdate, player.Play);
+        Assert.False(player.HasVideo);
         Assert.False(player.HasVideoFrame);
         Assert.Null(player.Statistics);
     }
@@ -150,7 +150,7 @@ public class PlayerTests
     {
         using var player = NewPlayer();
         var uri = new Uri(source.Contains(':') ? source : Media(source));
-        var error = Raised(player, MediaEngineEvent.Error, () => player.SetSource2(new UriSource(uri)));
+        var error = Raised(player, MediaEngineEvent.Error, () => player.SetSource(new UriSource(uri)));
         Assert.Equal(message, ((MediaEngineErrorEventArgs)error).EventType);
     }
 }
