@@ -21,7 +21,7 @@ internal class MediaEnginePlayer : IDisposable
 {
     private IMFMediaEngine? _mediaEngine;
     private IMFMediaEngineEx? _mediaEngineEx;
-    private MFByteStream? _mediaSource;
+    private MFByteStream? _byteStream;
     private bool _disposed = false;
     private double _volume;
     private MediaStatistics? _statistics;
@@ -34,7 +34,7 @@ internal class MediaEnginePlayer : IDisposable
     private double _playbackRate;
     private double _currentTime;
     private bool _looping;
-    private double _bufferedPercentage;
+    private double _bufferedRatio;
 
     /// <summary>
     /// The setters here and on Volume, PlaybackRate, IsLooping and IsMuted write to the engine
@@ -121,27 +121,27 @@ internal class MediaEnginePlayer : IDisposable
 
     public bool IsBuffering => _isBuffering;
 
-    public double BufferedRatio => _bufferedPercentage;
+    public double BufferedRatio => _bufferedRatio;
 
     public event EventHandler<MediaEngineEventArgs>? MediaEventRaised;
 
     public MediaEnginePlayer(IMFDXGIDeviceManager deviceManager)
     {
-        using var mdf = new IMFMediaEngineClassFactory();
+        using var factory = new IMFMediaEngineClassFactory();
 
-        using var atrs = MFCreateAttributes(1);
-        atrs.AudioCategory = Vortice.Multimedia.AudioStreamCategory.Media;
+        using var attributes = MFCreateAttributes(1);
+        attributes.AudioCategory = Vortice.Multimedia.AudioStreamCategory.Media;
         // Frames are delivered as BGRA, the same channel order the Vulkan path imports as
         // Bgra8888.
-        atrs.VideoOutputFormat = Format.B8G8R8A8_UNorm;
+        attributes.VideoOutputFormat = Format.B8G8R8A8_UNorm;
         // The device manager makes the engine decode on the caller's D3D device, so TransferFrame
         // can target DXGI surfaces from that device.
-        atrs.DxgiManager = deviceManager;
+        attributes.DxgiManager = deviceManager;
 
 
-        _mediaEngine = mdf.CreateInstance(
+        _mediaEngine = factory.CreateInstance(
             MediaEngineCreateFlags.None, 
-            atrs, 
+            attributes, 
             MediaEventCallback);
         _mediaEngineEx = _mediaEngine.QueryInterface<IMFMediaEngineEx>();
         // With AutoPlay off, loading a source never starts playback. Play must be called
@@ -196,7 +196,7 @@ internal class MediaEnginePlayer : IDisposable
                     eventArg = new MediaEngineErrorEventArgs(e, error);
                     break;
                 case MediaEngineEvent.Progress:
-                    _bufferedPercentage = ComputeBufferedRatio();
+                    _bufferedRatio = ComputeBufferedRatio();
                     break;
                 case MediaEngineEvent.LoadedMetadata:
                     _currentTime = _mediaEngine!.CurrentTime;
@@ -231,11 +231,11 @@ internal class MediaEnginePlayer : IDisposable
                     break;
                 case MediaEngineEvent.BufferingStarted:
                     _isBuffering = true;
-                    _bufferedPercentage = ComputeBufferedRatio();
+                    _bufferedRatio = ComputeBufferedRatio();
                     break;
                 case MediaEngineEvent.BufferingEnded:
                     _isBuffering = false;
-                    _bufferedPercentage = ComputeBufferedRatio();
+                    _bufferedRatio = ComputeBufferedRatio();
                     break;
                 case MediaEngineEvent.CanPlay:
                     // Seeking counts as possible only if the engine reports at least one seekable
@@ -272,8 +272,8 @@ internal class MediaEnginePlayer : IDisposable
         _mediaEngineEx = null;
         _mediaEngine?.Dispose();
         _mediaEngine = null;
-        _mediaSource?.Dispose();
-        _mediaSource = null;
+        _byteStream?.Dispose();
+        _byteStream = null;
     }
 
     public void Pause() => _mediaEngineEx?.Pause();
@@ -308,11 +308,11 @@ internal class MediaEnginePlayer : IDisposable
         return Math.Round(total / _duration, 3);
     }
 
-    public void TransferFrame(IDXGISurface surface, PixelSize targerSize)
+    public void TransferFrame(IDXGISurface surface, PixelSize targetSize)
     {
-        // The null source rectangle takes the whole frame. The destination spans targerSize from
+        // The null source rectangle takes the whole frame. The destination spans targetSize from
         // the origin, so the frame is scaled to fit it.
-        _mediaEngine?.TransferVideoFrame(surface, null, new RectI(targerSize.Width, targerSize.Height), null);
+        _mediaEngine?.TransferVideoFrame(surface, null, new RectI(targetSize.Width, targetSize.Height), null);
     }
 
     public void SetSource(MediaSource source)
@@ -323,7 +323,7 @@ internal class MediaEnginePlayer : IDisposable
         // The using captures the stream held on entry, so that previous stream is disposed after
         // the engine has been given its new source. Reassigning the field inside the block does
         // not change which stream is disposed.
-        using (_mediaSource)
+        using (_byteStream)
         {
             switch(source)
             {
@@ -338,8 +338,8 @@ internal class MediaEnginePlayer : IDisposable
                     if(storageSource.Priority == FileAccessPriority.Buffered)
                     {
                         // This blocks the caller until the file stream has opened.
-                        _mediaSource = new MFByteStream(storageSource.Source.OpenReadAsync().GetAwaiter().GetResult(), false);
-                        _mediaEngineEx?.SetSourceFromByteStream(_mediaSource, "1");
+                        _byteStream = new MFByteStream(storageSource.Source.OpenReadAsync().GetAwaiter().GetResult(), false);
+                        _mediaEngineEx?.SetSourceFromByteStream(_byteStream, "1");
                     }
                     else
                     {
@@ -349,8 +349,8 @@ internal class MediaEnginePlayer : IDisposable
                     }
                     break;
                 case StreamSource streamSource:
-                    _mediaSource = new MFByteStream(streamSource.TargetStream, false);
-                    _mediaEngineEx?.SetSourceFromByteStream(_mediaSource, "1");
+                    _byteStream = new MFByteStream(streamSource.TargetStream, false);
+                    _mediaEngineEx?.SetSourceFromByteStream(_byteStream, "1");
                     break;
 
             }
@@ -372,11 +372,7 @@ internal class MediaEngineErrorEventArgs : MediaEngineEventArgs
         _message = message;
     }
 
-    /// <summary>
-    /// This hides the base member with `new`. Read through a MediaEngineEventArgs reference,
-    /// EventType still returns the event enum, not the message.
-    /// </summary>
-    public new string EventType => _message;
+    public string Message => _message;
 }
 
 internal class MediaEngineEventArgs(MediaEngineEvent e) : EventArgs

@@ -151,6 +151,6 @@ public class PlayerTests
         using var player = NewPlayer();
         var uri = new Uri(source.Contains(':') ? source : Media(source));
         var error = Raised(player, MediaEngineEvent.Error, () => player.SetSource(new UriSource(uri)));
-        Assert.Equal(message, ((MediaEngineErrorEventArgs)error).EventType);
+        Assert.Equal(message, ((MediaEngineErrorEventArgs)error).Message);
     }
 }
