@@ -26,7 +26,7 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
     private bool _stopping;
     private readonly object _lock;
     private bool _disposed = false;
-    private IExternalObjectsRenderInterfaceContextFeature? _exti;
+    private IExternalObjectsRenderInterfaceContextFeature? _externalObjects;
     private object? _payload;
     private TimeSpan _updateElapsed;
     private TimeSpan _lastUpdate;
@@ -132,7 +132,7 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
             if(!_modeDetected && RenderMode == default)
             {
                 // Result blocks the render thread until the feature queries finish.
-                _exti = _compositor.TryGetRenderInterfaceFeature(typeof(IExternalObjectsRenderInterfaceContextFeature)).Result as IExternalObjectsRenderInterfaceContextFeature;
+                _externalObjects = _compositor.TryGetRenderInterfaceFeature(typeof(IExternalObjectsRenderInterfaceContextFeature)).Result as IExternalObjectsRenderInterfaceContextFeature;
 
                 var supported = _compositor.TryGetCompositionGpuInterop().Result?.SupportedImageHandleTypes;
                 // D3D11 shared handles are preferred. Vulkan is tried only when they are not
@@ -217,12 +217,12 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
                                 // disposed while it is being imported.
                                 lock (state.SyncRoot)
                                 {
-                                    if (state.SharedHandle is SharedTexture texture)
+                                    if (state.Texture is SharedTexture texture)
                                     {
                                         // Releasing with key 1 lets the snapshot acquire key 1.
                                         // The snapshot then releases with key 0.
                                         texture.KeyedMutex?.ReleaseSync(1);
-                                        using var srcImage = _exti!.ImportImage(new PlatformHandle(texture.NtHandle, KnownPlatformGraphicsExternalImageHandleTypes.D3D11TextureGlobalSharedHandle), texture.Size);
+                                        using var srcImage = _externalObjects!.ImportImage(new PlatformHandle(texture.NtHandle, KnownPlatformGraphicsExternalImageHandleTypes.D3D11TextureGlobalSharedHandle), texture.Size);
                                         // The snapshot outlives the imported image, which is
                                         // disposed at the end of this block.
                                         _srcImage = srcImage.SnapshotWithKeyedMutex(1, 0);
@@ -252,10 +252,10 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
                         }
                     case TextureImportMode.VulkanOpaqueHandle:
                         {
-                            if (_payload is not ResourcePool<VulkanFrame, PixelSize>.PoolEntry source2)
+                            if (_payload is not ResourcePool<VulkanFrame, PixelSize>.PoolEntry source)
                                 return;
 
-                            var state = source2.Target;
+                            var state = source.Target;
                             if (_bitmap is not null)
                             {
                                 drawingContext.DrawBitmap(_bitmap, new Rect(_bitmap.Size), target);
@@ -299,7 +299,7 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
                                     using var srcImage = SKImage.FromTexture(lease.GrContext, backendTexture, GRSurfaceOrigin.TopLeft, SKColorType.Bgra8888);
                                     if (srcImage != null)
                                     {
-                                        using var buff = source2.Target!.SwapBuffers();
+                                        using var buff = source.Target!.SwapBuffers();
 
                                         // This draws straight onto the leased canvas at the
                                         // origin, sized to the render bounds, rather than through
@@ -312,7 +312,7 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
                                 }
                             }
 
-                            if (source2.Release())
+                            if (source.Release())
                             {
                                 _bitmap?.Dispose();
                                 _srcImage?.Dispose();

@@ -4,7 +4,7 @@ using Avalonia;
 
 /// <summary>
 /// Holds no texture until Recreate is called. Producers and the renderer must hold SyncRoot while
-/// they touch SharedHandle.
+/// they touch Texture.
 /// </summary>
 internal class SharedTextureResource : IDisposable
 {
@@ -21,7 +21,7 @@ internal class SharedTextureResource : IDisposable
 
     public object SyncRoot => _syncRoot;
 
-    public SharedTexture? SharedHandle { get; private set; }
+    public SharedTexture? Texture { get; private set; }
 
     public PixelSize Size => _size;
 
@@ -30,8 +30,8 @@ internal class SharedTextureResource : IDisposable
     /// </summary>
     public void Dispose()
     {
-        SharedHandle?.Dispose();
-        SharedHandle = null;
+        Texture?.Dispose();
+        Texture = null;
     }
 
     public void Recreate()
@@ -39,7 +39,7 @@ internal class SharedTextureResource : IDisposable
         // The old texture is released before its replacement is created, so two are never held at
         // once.
         Dispose();
-        SharedHandle = _device.CreateSharedTexture((uint)Size.Width, (uint)Size.Height);
+        Texture = _device.CreateSharedTexture((uint)Size.Width, (uint)Size.Height);
     }
 }
 
