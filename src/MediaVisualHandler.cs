@@ -32,7 +32,7 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
     private TimeSpan _lastUpdate;
     private bool _modeDetected;
     private TextureImportMode _mode;
-    private Avalonia.Media.Imaging.Bitmap? _bitmap;
+    private Bitmap? _bitmap;
     private IBitmapImpl? _srcImage;
 
     public MediaVisualHandler(Compositor compositor)
@@ -58,7 +58,7 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
         {
             case HandlerCommand.Update:
                 // An Update with a null consumer keeps the current payload.
-                if (m.Consumer is not object input)
+                if (m.Consumer is null)
                     return;
                 break;
             case HandlerCommand.Start:
@@ -171,7 +171,7 @@ internal class MediaVisualHandler : CompositionCustomVisualHandler
 
             if (_payload is null || _stopping)
             {
-                drawingContext.DrawRectangle((IImmutableBrush)Brushes.Transparent, null!, target);
+                drawingContext.DrawRectangle((IImmutableBrush)Brushes.Transparent, null, target);
                 _bitmap?.Dispose();
                 _bitmap = null;
                 return;

@@ -330,8 +330,7 @@ internal class MediaEnginePlayer : IDisposable
                 case UriSource uriSource:
                     
                     // WebUtility.UrlDecode also turns '+' into a space.
-                    var val = WebUtility.UrlDecode(uriSource.Source.OriginalString);
-                    _mediaEngine?.SetSource(val);
+                    _mediaEngine?.SetSource(WebUtility.UrlDecode(uriSource.Source.OriginalString));
                     _mediaEngineEx?.Load();
                     break;
                 case StorageFileSource storageSource:
@@ -343,8 +342,7 @@ internal class MediaEnginePlayer : IDisposable
                     }
                     else
                     {
-                        var val2 = WebUtility.UrlDecode(storageSource.Source.Path.ToString());
-                        _mediaEngine?.SetSource(val2);
+                        _mediaEngine?.SetSource(WebUtility.UrlDecode(storageSource.Source.Path.ToString()));
                         _mediaEngine?.Load();
                     }
                     break;
